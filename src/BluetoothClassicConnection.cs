@@ -19,7 +19,6 @@ using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
 using RJCP.IO.Ports;
-using Windows.Devices.Bluetooth.Rfcomm;
 
 namespace BTCOM
 {

@@ -9,6 +9,23 @@ using System;
 
 namespace BTCOM
 {
+    /// <summary>
+    /// What every connection kind offers its caller: a serial-port-style stream of bytes to one
+    /// device, and a search for devices of its kind.
+    /// </summary>
+    public interface IDevComm : IDisposable
+    {
+        int BytesToRead { get; }
+        bool IsOpen { get; }
+        DevInfo devInfo { get; }
+        bool Open();
+        void Close();
+        int Read(byte[] buffer, int offset, int count);
+        int Write(byte[] buffer, int offset, int count);
+        void DiscardInBuffer();
+        string GetPortName();
+        void Search();
+    }
 
     /// <summary>
     /// Device Communication Factory
