@@ -37,7 +37,6 @@ namespace BTCOM
         private BluetoothLEDevice _device;
         private GattCharacteristic _notifyCharacteristic;
         private GattCharacteristic _writeCharacteristic;
-        private GattWriteOption _writeOption;
         private CancellationTokenSource _cancellationSearchTokenSource;
 
         public int BytesToRead => _readQueue.Count;
@@ -85,15 +84,9 @@ namespace BTCOM
                         {
                             _notifyCharacteristic = characteristic;
                         }
-                        if (_writeCharacteristic == null && properties.HasFlag(GattCharacteristicProperties.Write))
+                        if (_writeCharacteristic == null && (properties & (GattCharacteristicProperties.Write | GattCharacteristicProperties.WriteWithoutResponse)) != 0)
                         {
                             _writeCharacteristic = characteristic;
-                            _writeOption = GattWriteOption.WriteWithResponse;
-                        }
-                        else if (_writeCharacteristic == null && properties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse))
-                        {
-                            _writeCharacteristic = characteristic;
-                            _writeOption = GattWriteOption.WriteWithoutResponse;
                         }
                     }
                 }
@@ -237,11 +230,13 @@ namespace BTCOM
         }
 
         /// <summary>
-        /// Sends buffer[offset] up to buffer[offset+count-1] and waits for the write to finish.
+        /// Sends buffer[offset] up to buffer[offset+count-1] and waits for the write to finish,
+        /// with a response when the characteristic offers one.
         /// </summary>
         public int Write(byte[] buffer, int offset, int count)
         {
-            GattCommunicationStatus status = _writeCharacteristic.WriteValueAsync(buffer.AsBuffer(offset, count), _writeOption).Result;
+            GattWriteOption option = _writeCharacteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write) ? GattWriteOption.WriteWithResponse : GattWriteOption.WriteWithoutResponse;
+            GattCommunicationStatus status = _writeCharacteristic.WriteValueAsync(buffer.AsBuffer(offset, count), option).Result;
             Console.WriteLine("BleComm Write : " + count + " " + status);
             return count;
         }
