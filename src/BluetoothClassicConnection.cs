@@ -90,7 +90,8 @@ namespace BTCOM
             while (true)
             {
                 BluetoothClient client = new BluetoothClient();
-                var deviceList = client.DiscoverDevices();
+                var deviceList = await Task.Run(() => client.DiscoverDevices());
+                client.Close();
                 foreach (var device in deviceList)
                 {
                     if (blcList.Any(b => b.DeviceAddress == device.DeviceAddress)) continue;
@@ -136,7 +137,8 @@ namespace BTCOM
         /// <summary>
         /// Each pass reads up to 4096 bytes with a 100 ms timeout linked to the stop token. For
         /// example, if 10 bytes arrive, read is 10 and those bytes are queued in order. Any
-        /// exception other than cancellation ends the loop and is only logged.
+        /// exception other than cancellation ends the loop and is only logged, and so does a read
+        /// of 0 bytes, which means the device closed the connection.
         /// </summary>
         private async Task ReadQueueAsync()
         {
@@ -165,6 +167,10 @@ namespace BTCOM
                                 _readQueue.Enqueue(readBuffer[i]);
                             }
                         }
+                        else
+                        {
+                            return;
+                        }
                     }
                     catch (OperationCanceledException e)
                     {
@@ -174,6 +180,11 @@ namespace BTCOM
                         {
                             return;
                         }
+                    }
+                    finally
+                    {
+                        combinedTokenSource.Dispose();
+                        timeoutTokenSource.Dispose();
                     }
                 }
             }
@@ -288,8 +299,8 @@ namespace BTCOM
         }
 
         /// <summary>
-        /// The disposed flag makes repeated calls do nothing. Only devComm is released, and the
-        /// finalizer path passes false, so it touches no managed objects.
+        /// The disposed flag makes repeated calls do nothing. An open connection is closed as by
+        /// Close, and the finalizer path passes false, so it touches no managed objects.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -298,6 +309,10 @@ namespace BTCOM
                 if (disposing)
                 {
                     // Dispose managed resources
+                    if (_isOpen)
+                    {
+                        Close();
+                    }
                     if (devComm != null)
                     {
                         devComm.Dispose();

@@ -196,12 +196,12 @@ namespace BTCOM
         }
 
         /// <summary>
-        /// Only queues the bytes and returns count at once; the bytes are sent later by the write
-        /// loop.
+        /// Only queues buffer[offset] up to buffer[offset+count-1] and returns count at once; the
+        /// bytes are sent later by the write loop.
         /// </summary>
         public int Write(byte[] buffer, int offset, int count)
         {
-            foreach (byte data in buffer)
+            foreach (byte data in buffer.Skip(offset).Take(count))
             {
                 _writeQueue.Enqueue(data);
                 Console.WriteLine("Comport Write : " + data + " count : " + _writeQueue.Count);

@@ -81,10 +81,10 @@ namespace BTCOM
             switch (devInfo.Type)
             {
                 case DeviceType.BLE:
-                    ble = new BleComm();
+                    ble = new BleComm(devInfo, baudRate);
                     break;
                 case DeviceType.BtClassic:
-                    blc = new BluetoothClassicConnection();
+                    blc = new BluetoothClassicConnection(devInfo, baudRate);
                     break;
                 case DeviceType.COMPORT:
                     comport = new Comport(devInfo, baudRate);

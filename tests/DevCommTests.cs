@@ -2,8 +2,10 @@
  * One test a job, through the library as a caller uses it, with TCP peers playing the devices.
  */
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using InTheHand.Net.Sockets;
 using RJCP.IO.Ports;
@@ -17,13 +19,15 @@ namespace BTCOM.Tests
     public class DevCommTests
     {
         /// <summary>
-        /// Write reaches the peer, what the peer sends comes back through BytesToRead and Read at
-        /// the offset asked for, and DiscardInBuffer empties what is left.
+        /// Write reaches the peer, also from an offset, what the peer sends comes back through
+        /// BytesToRead and Read at the offset asked for, and DiscardInBuffer empties what is left.
         /// </summary>
         static void RoundTrip(IDevComm devComm, Peer peer)
         {
             Assert.Equal(5, devComm.Write(Encoding.ASCII.GetBytes("hello"), 0, 5));
             Assert.Equal("hello", peer.Receive(5));
+            Assert.Equal(2, devComm.Write(Encoding.ASCII.GetBytes("<hi>"), 1, 2));
+            Assert.Equal("hi", peer.Receive(2));
 
             peer.Send("world");
             Assert.True(WaitFor(() => devComm.BytesToRead == 5));
@@ -80,14 +84,19 @@ namespace BTCOM.Tests
 
             Assert.Same(search, await Task.WhenAny(search, Task.Delay(5000)));
             Assert.Equal(new[] { "HC-06|00:1A:7D:DA:71:13", "Other|00:1A:7D:DA:71:16" }, blc.blcList.Select(d => d.DeviceName + "|" + d.DeviceAddress));
+
+            // The other discovery returns at once and goes on in the background.
+            BluetoothClassicConnection grower = new BluetoothClassicConnection();
+            Assert.True(Task.Run(() => { grower.BtClassicSearchStart(""); }).Wait(5000));
+            Assert.True(WaitFor(() => grower.blcList.Count == 2));
         }
 
         [Fact]
         public void BluetoothClassicThroughTheFactoryPairsAndTalks()
         {
-            using (Peer peer = new Peer())
+            using (Peer peer = new Peer(), other = new Peer())
             {
-                Use($"classic 00:1A:7D:DA:71:13 {peer.Port} HC-06", $"classic 00:1A:7D:DA:71:14 {Peer.ClosedPort()} Silent");
+                Use($"classic 00:1A:7D:DA:71:13 {peer.Port} HC-06", $"classic 00:1A:7D:DA:71:14 {Peer.ClosedPort()} Silent", $"classic 00:1A:7D:DA:71:15 {other.Port} HC-05");
                 var found = new BluetoothClient().DiscoverDevices();
                 DevInfo Info(string name) => new DevInfo("BT:" + name, DeviceType.BtClassic, null, found.Single(d => d.DeviceName == name), null);
                 IDevComm devComm = DevCommFactory.CreateDevComm(Info("HC-06"));
@@ -96,10 +105,23 @@ namespace BTCOM.Tests
                 Assert.Contains(new BluetoothClient().PairedDevices, d => d.DeviceName == "HC-06");
                 Assert.Equal("HC-06", devComm.GetPortName());
                 RoundTrip(devComm, peer);
-                devComm.Write(Encoding.ASCII.GetBytes("<hi>"), 1, 2);
-                Assert.Equal("hi", peer.Receive(2));
+
+                // When the device hangs up, the read loop ends instead of reading again and again.
+                TextWriter stdout = Console.Out;
+                StringWriter log = new StringWriter();
+                Console.SetOut(log);
+                peer.Dispose();
+                Thread.Sleep(500);
+                Console.SetOut(stdout);
+                Assert.DoesNotContain("ReadQueueAsync loop", log.ToString());
                 devComm.Close();
                 Assert.False(devComm.IsOpen);
+
+                // DevComm hands the device on, and its Dispose closes the link.
+                IDevComm wrapped = new DevComm(Info("HC-05"), 9600);
+                Assert.True(wrapped.Open());
+                wrapped.Dispose();
+                Assert.Equal("\0", other.Receive(1));
 
                 Assert.False(DevCommFactory.CreateDevComm(Info("Silent")).Open());
             }
@@ -118,11 +140,11 @@ namespace BTCOM.Tests
                 Assert.True(devComm.Open());
                 Assert.Equal("Nordic UART", devComm.GetPortName());
                 RoundTrip(devComm, peer);
-                devComm.Write(Encoding.ASCII.GetBytes("<hi>"), 1, 2);
-                Assert.Equal("hi", peer.Receive(2));
                 devComm.Close();
                 Assert.False(devComm.IsOpen);
                 devComm.Dispose();
+                using (IDevComm wrapped = new DevComm(devInfo, 9600))
+                    Assert.True(wrapped.Open());
 
                 Use();
                 Assert.False(DevCommFactory.CreateDevComm(devInfo).Open());
