@@ -121,8 +121,7 @@ namespace BTCOM
         /// </summary>
         public bool Open()
         {
-            Task<bool> bleTask = Task.Run(BleConn);
-            _isOpen = bleTask.Result;
+            _isOpen = Task.Run(BleConn).Result;
             Console.WriteLine(_isOpen ? "Connected." : "Connection Failed.");
             if (!_isOpen)
             {

@@ -76,8 +76,7 @@ namespace BTCOM
             this.devInfo = devInfo;
             if (devInfo != null)
             {
-                BluetoothDeviceInfo btInfo = devInfo.DeviceBtClassicInfo;
-                _mac = btInfo.DeviceAddress.ToString();
+                _mac = devInfo.DeviceBtClassicInfo.DeviceAddress.ToString();
             }
         }
 
@@ -347,8 +346,7 @@ namespace BTCOM
         /// </summary>
         public bool Open()
         {
-            Task btTask = Task.Run(BtClassicConn);
-            btTask.Wait();
+            Task.Run(BtClassicConn).Wait();
 
             return _isOpen;
         }
